@@ -207,7 +207,7 @@ namespace Utils
                              sort.ToStringEmpty().Replace(';', ',').NullIf("GetDate()") + ")" +
                              " From (Select * From (" + sqlCommand + ")T " + filter + " )T " +
                              " )" +
-                             " Select " + (fields.IsEmpty() ? "*" : fields) + ", __Rc =(Select Count(*) From Cte ) from Cte " +
+                             " Select " + (fields.IsEmpty() ? "*" : fields) + ", TotalRowCount =(Select Count(*) From Cte ) from Cte " +
                              " Where __RowNo_>" + ((pageNo - 1) * pageRecordCount).ToString() + "   And __RowNo_<=" +
                              (pageNo * pageRecordCount).ToString() + " Order By __RowNo_ ";
             }
@@ -274,7 +274,7 @@ namespace Utils
                              sort.ToStringEmpty().Replace(';', ',').NullIf("GetDate()") + ")" +
                              " From (Select * From (" + sqlCommand + ")T " + filter + " )T " +
                              " )" +
-                             " Select " + (fields.IsEmpty() ? "*" : fields) + ", __Rc =(Select Count(*) From Cte ) from Cte " +
+                             " Select " + (fields.IsEmpty() ? "*" : fields) + ", TotalRowCount =(Select Count(*) From Cte ) from Cte " +
                              " Where __RowNo_>" + ((pageNo - 1) * pageRecordCount).ToString() + "   And __RowNo_<=" +
                              (pageNo * pageRecordCount).ToString() + " Order By __RowNo_ ";
             }

@@ -13,6 +13,7 @@ using System.Web;
 using System.Web.Mvc;
 using Utils;
 using static IxteLin.Models.ApiResultModel;
+using ApiManager = IxteLin.Utils.ApiManager;
 
 namespace IxteLin.Controllers
 {

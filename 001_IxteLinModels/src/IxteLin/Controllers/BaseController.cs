@@ -26,7 +26,7 @@ namespace IxteLin.Controllers
         }
         public string GetQuery(string param)
         {
-            return (HttpContext.Current.Request.QueryString[param] != null) ? HttpContext.Current.Request.QueryString[param].Trim() : string.Empty;
+            return (System.Web.HttpContext.Current.Request.QueryString[param] != null) ? System.Web.HttpContext.Current.Request.QueryString[param].Trim() : string.Empty;
         }
 
         #region JSON
