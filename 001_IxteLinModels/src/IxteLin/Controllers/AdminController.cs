@@ -641,7 +641,7 @@ namespace IxteLin.Controllers
             return itemList;
         }
 
-        private static void RelaodMenuProductList()
+        public static void RelaodMenuProductList()
         {
             var dataSetTreeMenu = DataAccess.GetTempDataSet<PartGroupModel>(DataModule.GetConnection(),
             "select * from Sh_PartGroup");

@@ -1,0 +1,42 @@
+// Shared page script: posting to the handlers, showing their error messages, cart count and search.
+function errorText(xhr) {
+    var m = /<h2 class="exceptionMessage">([\s\S]*?)<\/h2>/i.exec(xhr.responseText || '');
+    return m ? $('<div>').html(m[1]).text().trim() : 'خطا در ارتباط با سرور';
+}
+function post(url, data, done, fail) {
+    return $.ajax({ url: url, type: 'POST', data: data, traditional: true, dataType: 'json' })
+        .done(done || function () { })
+        .fail(function (xhr) { (fail || alert)(errorText(xhr)); });
+}
+function money(n) { return Number(n || 0).toLocaleString('en-US'); }
+function refreshCart() {
+    post('/Home/GetShoppingCart', {}, function (list) {
+        $('#cartCount').text(list.length);
+        $('#cartList').html(list.map(function (x) {
+            return '<div>' + $('<span>').text(x.NameKala + ' × ' + x.Count).html() + '</div>';
+        }).join(''));
+    });
+}
+$(function () {
+    refreshCart();
+    $('#exitUser').on('click', function (e) {
+        e.preventDefault();
+        post('/Home/ExitUser', {}, function () { location.href = '/'; });
+    });
+    var timer;
+    $('#searchBox').on('input', function () {
+        var text = $(this).val().trim();
+        clearTimeout(timer);
+        if (text.length < 2) { $('#searchResult').empty().hide(); return; }
+        timer = setTimeout(function () {
+            post('/Home/SearchProduct', { search: text }, function (list) {
+                var html = '', group = null;
+                list.forEach(function (x) {
+                    if (x.NameGroup !== group) { group = x.NameGroup; html += '<b>' + $('<span>').text(group).html() + '</b>'; }
+                    html += '<a href="/Home/ShowDetails?id=' + x.Code + '">' + $('<span>').text(x.Name).html() + '</a>';
+                });
+                $('#searchResult').html(html || '<i>محصولی یافت نشد</i>').show();
+            });
+        }, 300);
+    });
+});

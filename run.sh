@@ -1,0 +1,25 @@
+#!/usr/bin/env bash
+# Builds the site and the stand-ins, starts the stand-ins (SQL Server on 127.0.0.1:1433, web services
+# on 127.0.0.1:5080), the site under fastcgi-mono-server4 on 127.0.0.1:9001 and nginx on
+# http://127.0.0.1:8080/. Ctrl-C stops them all. `./run.sh --reset` rebuilds the database first.
+set -euo pipefail
+cd "$(dirname "$0")"
+root=$PWD
+web=$root/001_IxteLinModels/src/IxteLin
+run=${RUN_DIR:-/tmp/ixtelin-run}
+dotnet build 001_IxteLinModels/IxteLin.csproj -v q -nologo
+dotnet build stubs/StandIn/StandIn.csproj -c Release -v q -nologo
+mkdir -p "$run/logs" "$run/temp"
+ln -sfn "$web" "$run/html"
+pids=()
+stop() { nginx -p "$run/" -c "$root/deploy/nginx.conf" -s stop 2>/dev/null || true; kill "${pids[@]}" 2>/dev/null || true; }
+trap stop EXIT
+trap 'exit 0' INT TERM
+dotnet stubs/StandIn/bin/Release/net10.0/StandIn.dll "$@" > "$run/standin.log" 2>&1 &
+pids+=($!)
+until grep -q '^ready' "$run/standin.log"; do kill -0 "${pids[0]}" || { cat "$run/standin.log"; exit 1; }; sleep 0.5; done
+fastcgi-mono-server4 /applications=/:"$web"/ /socket=tcp:127.0.0.1:9001 > "$run/fastcgi.log" 2>&1 &
+pids+=($!)
+nginx -p "$run/" -c "$root/deploy/nginx.conf" -g "pid $run/nginx.pid;"
+echo "ready: open http://127.0.0.1:8080/ (admin panel http://127.0.0.1:8080/Admin/Login)"
+wait "${pids[@]}"
