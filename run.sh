@@ -12,7 +12,8 @@ dotnet build stubs/StandIn/StandIn.csproj -c Release -v q -nologo
 mkdir -p "$run/logs" "$run/temp"
 ln -sfn "$web" "$run/html"
 pids=()
-stop() { nginx -p "$run/" -c "$root/deploy/nginx.conf" -s stop 2>/dev/null || true; kill "${pids[@]}" 2>/dev/null || true; }
+nginx=false
+stop() { $nginx && nginx -p "$run/" -c "$root/deploy/nginx.conf" -s stop; kill "${pids[@]}" 2>/dev/null || true; }
 trap stop EXIT
 trap 'exit 0' INT TERM
 dotnet stubs/StandIn/bin/Release/net10.0/StandIn.dll "$@" > "$run/standin.log" 2>&1 &
@@ -20,6 +21,6 @@ pids+=($!)
 until grep -q '^ready' "$run/standin.log"; do kill -0 "${pids[0]}" || { cat "$run/standin.log"; exit 1; }; sleep 0.5; done
 fastcgi-mono-server4 /applications=/:"$web"/ /socket=tcp:127.0.0.1:9001 > "$run/fastcgi.log" 2>&1 &
 pids+=($!)
-nginx -p "$run/" -c "$root/deploy/nginx.conf" -g "pid $run/nginx.pid;"
+nginx -p "$run/" -c "$root/deploy/nginx.conf" && nginx=true
 echo "ready: open http://127.0.0.1:8080/ (admin panel http://127.0.0.1:8080/Admin/Login)"
 wait "${pids[@]}"
