@@ -62,7 +62,8 @@ namespace Utils
             var text = value.ToString().Trim();
             bool result;
             if (bool.TryParse(text, out result)) return result;
-            return text == "1" || (text != "0" && defaultValue);
+            long number;
+            return long.TryParse(text, out number) ? number != 0 : defaultValue;
         }
 
         public static string NullIf(this string value, string replacement)
