@@ -30,8 +30,10 @@ $(function () {
         if (text.length < 2) { $('#searchResult').empty().hide(); return; }
         timer = setTimeout(function () {
             post('/Home/SearchProduct', { search: text }, function (list) {
-                var html = '', group = null;
+                var html = '', group = null, seen = {};
                 list.forEach(function (x) {
+                    if (seen[x.CodeGroup + '_' + x.Code]) return;
+                    seen[x.CodeGroup + '_' + x.Code] = 1;
                     if (x.NameGroup !== group) { group = x.NameGroup; html += '<b>' + $('<span>').text(group).html() + '</b>'; }
                     html += '<a href="/Home/ShowDetails?id=' + x.Code + '">' + $('<span>').text(x.Name).html() + '</a>';
                 });

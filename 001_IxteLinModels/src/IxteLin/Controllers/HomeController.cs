@@ -502,7 +502,7 @@ namespace IxteLin.Controllers
             {
                 isExistItem = StaticManager
                     .ShoppingCartList[ConfigManager.NickName]
-                    .FirstOrDefault(x => x.UserMobile == SessionManager.LoginInfo.MobileNo && x.Id == id && x.CodePartProperty == codePartProperty);
+                    .FirstOrDefault(x => x.UserMobile == SessionManager.LoginInfo.MobileNo && x.Id == id && x.CodePartProperty.ToStringEmpty() == codePartProperty.ToStringEmpty());
             }
             else
             {
@@ -1075,7 +1075,7 @@ namespace IxteLin.Controllers
             if (property3.IsNotEmpty()) model.Property.Add(property3);
             if (property4.IsNotEmpty()) model.Property.Add(property4);
             if (property5.IsNotEmpty()) model.Property.Add(property5);
-            model.KalaPart = content.First(x => x.CodePartProperty.ToStringEmpty() == productPart);
+            model.KalaPart = content.FirstOrDefault(x => x.CodePartProperty.ToStringEmpty() == productPart) ?? content.First();
             if (model.KalaPart.NameProperty01.IsNotEmpty())
                 model.KalaPart.Property.Add(new PropertyModel
                 {

@@ -17,7 +17,7 @@ namespace IxteLin.Utils
 
         public static string TempPassword { get => (string)Get(nameof(TempPassword)); set => Set(nameof(TempPassword), value); }
 
-        public static string SessionId { get => (string)Get(nameof(SessionId)); set => Set(nameof(SessionId), value); }
+        public static string SessionId { get => (string)Get(nameof(SessionId)) ?? HttpContext.Current.Session.SessionID; set => Set(nameof(SessionId), value); }
 
         public static bool IsLoginAdmin { get => Get(nameof(IsLoginAdmin)) as bool? ?? false; set => Set(nameof(IsLoginAdmin), value); }
 
