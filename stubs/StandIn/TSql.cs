@@ -233,7 +233,14 @@ public static class TSql
             {
                 int c = Match(s, i + 1), a = c;
                 for (int k = i + 2, d = 0; k < c; k++) { if (s[k].Op("(")) d++; if (s[k].Op(")")) d--; if (d == 0 && s[k].Is("as")) a = k; }
-                if (a + 1 < c && s[a + 1].Is(TextTypes)) { s.RemoveRange(a + 1, c - a - 1); s.Insert(a + 1, new Tok(K.Word, "text")); }
+                if (a + 1 < c && s[a + 1].Is(TextTypes))
+                {
+                    s.RemoveRange(a + 1, c - a - 1); s.Insert(a + 1, new Tok(K.Word, "text"));
+                    // SQL Server compares a string with a number as numbers: cast(x as nvarchar) > 5
+                    int o = a + 3, v = o + 1 < s.Count && s[o + 1].Op("-") ? o + 2 : o + 1;
+                    if (v < s.Count && s[v].K == K.Num && (s[o].Op("<") || s[o].Op(">") || s[o].Op("=") || s[o].Op("<=") || s[o].Op(">=") || s[o].Op("<>")))
+                        s[a + 1] = new Tok(K.Word, "numeric");
+                }
                 else if (a + 1 < c && s[a + 1].Is("bit")) s[a + 1] = new Tok(K.Word, "integer");
             }
         }

@@ -707,10 +707,10 @@ namespace IxteLin.Controllers
                             condition += separator + "(len('" + field + "') < len('" + word + "') OR " + field + " <= " + operand + ")";
                             break;
                         case "greater":
-                            condition += separator + "(len('" + field + "') > len('" + word + "') OR " + field + " > " + operand + ")";
+                            condition += separator + "(len(" + field + ") > len('" + word + "') OR " + field + " > " + operand + ")";
                             break;
                         case "greater-equal":
-                            condition += separator + "(len('" + field + "') > len('" + word + "') OR " + field + " >= " + operand + ")";
+                            condition += separator + "(len(" + field + ") > len('" + word + "') OR " + field + " >= " + operand + ")";
                             break;
                     }
                 }
