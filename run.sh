@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 root=$PWD
 web=$root/001_IxteLinModels/src/IxteLin
-run=${RUN_DIR:-/tmp/ixtelin-run}
+run=${RUN_DIR:-$root/.run}
 for port in 8080 9001 1433 5080; do
   if (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; then echo "port $port is in use: is the site already running?"; exit 1; fi
 done
