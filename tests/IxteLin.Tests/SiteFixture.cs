@@ -15,15 +15,15 @@ namespace IxteLin.Tests
     {
         public const string Address = "http://127.0.0.1:8080";
         public const string ConnectionString = "Data Source=127.0.0.1,1433;Initial Catalog=Shop;User ID=shop;Password=shop;Pooling=false";
+        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
         private readonly Process _run;
 
         public SiteFixture()
         {
             if (Answers()) return;
-            var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
             _run = Process.Start(new ProcessStartInfo("bash", "run.sh --reset")
             {
-                WorkingDirectory = root,
+                WorkingDirectory = Root,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true

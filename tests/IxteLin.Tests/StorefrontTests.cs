@@ -15,14 +15,13 @@ namespace IxteLin.Tests
     [Collection("site")]
     public class StorefrontTests
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
         private static readonly Random Rnd = new Random();
 
         private static string NewMobile() => "0915" + Rnd.Next(1000000, 9999999);
 
         private static string SmsCode(string mobile)
         {
-            var line = File.ReadAllLines(Path.Combine(Root, "stubs/StandIn/data/sms.log")).Last(l => l.Contains(mobile));
+            var line = File.ReadAllLines(Path.Combine(SiteFixture.Root, "stubs/StandIn/data/sms.log")).Last(l => l.Contains(mobile));
             return Regex.Match(line, @"(\d{5})\D*$").Groups[1].Value;
         }
 

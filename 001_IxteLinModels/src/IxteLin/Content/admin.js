@@ -1,5 +1,4 @@
 // Admin panel scripts: one grid for every LoadGrid* handler, the shared form helpers and each page's script.
-function esc(s) { return $('<span>').text(s == null ? '' : s).html(); }
 function yesNo(v) { return v ? 'بله' : 'خیر'; }
 // A form's named fields as an object (checkboxes as true/false).
 function form(f) {

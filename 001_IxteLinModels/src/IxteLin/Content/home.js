@@ -1,5 +1,4 @@
 // Storefront scripts (Views/Home): forms, cart, product choices, category list, order.
-function esc(t) { return $('<span>').text(t == null ? '' : t).html(); }
 function note(el, text, ok) { $(el).text(String(text).replace(/<br\s*\/?>/gi, '\n')).toggleClass('error', !ok).toggleClass('ok', !!ok); }
 function price(o, n) {
     return (n > 0 && n < o ? '<s class="old-price">' + money(o) + '</s> ' : '') + '<b class="price">' + money(n > 0 ? n : o) + '</b> تومان';

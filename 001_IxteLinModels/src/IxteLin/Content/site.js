@@ -8,12 +8,13 @@ function post(url, data, done, fail) {
         .done(done || function () { })
         .fail(function (xhr) { (fail || alert)(errorText(xhr)); });
 }
+function esc(t) { return $('<span>').text(t == null ? '' : t).html(); }
 function money(n) { return Number(n || 0).toLocaleString('en-US'); }
 function refreshCart() {
     post('/Home/GetShoppingCart', {}, function (list) {
         $('#cartCount').text(list.length);
         $('#cartList').html(list.map(function (x) {
-            return '<div>' + $('<span>').text(x.NameKala + ' × ' + x.Count).html() + '</div>';
+            return '<div>' + esc(x.NameKala + ' × ' + x.Count) + '</div>';
         }).join(''));
     });
 }
@@ -34,8 +35,8 @@ $(function () {
                 list.forEach(function (x) {
                     if (seen[x.CodeGroup + '_' + x.Code]) return;
                     seen[x.CodeGroup + '_' + x.Code] = 1;
-                    if (x.NameGroup !== group) { group = x.NameGroup; html += '<b>' + $('<span>').text(group).html() + '</b>'; }
-                    html += '<a href="/Home/ShowDetails?id=' + x.Code + '">' + $('<span>').text(x.Name).html() + '</a>';
+                    if (x.NameGroup !== group) { group = x.NameGroup; html += '<b>' + esc(group) + '</b>'; }
+                    html += '<a href="/Home/ShowDetails?id=' + x.Code + '">' + esc(x.Name) + '</a>';
                 });
                 $('#searchResult').html(html || '<i>محصولی یافت نشد</i>').show();
             });
