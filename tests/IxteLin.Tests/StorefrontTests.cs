@@ -231,20 +231,28 @@ namespace IxteLin.Tests
             Assert.Equal(2, (int)Cart(b).Single()["Count"]);
         }
 
-        [Fact] // job 12
+        [Fact] // job 12: taxed lines without a shop discount (headphones, mouse) and an untaxed one (mantou)
         public void OrderSavesInvoiceAndEmptiesCart()
         {
             string mobile;
             var b = SignedIn(out mobile);
             SaveDetails(b, "خریدار آزمون");
-            var p = InStock();
-            Add(b, p);
-            Assert.Contains((string)p["Name"], b.Page("/Home/Order"));
+            Add(b, JObject.FromObject(new { Code = 4, CodePartProperty = "12" }));
+            Add(b, JObject.FromObject(new { Code = 7, CodePartProperty = "" }), 2);
+            Add(b, JObject.FromObject(new { Code = 3, CodePartProperty = "10" }));
+            var order = b.Page("/Home/Order");
+            Assert.Contains("ماوس بی‌سیم", order);
+            var payable = long.Parse(Regex.Match(order, "<b class=\"price\">([^<]*)</b>").Groups[1].Value.Replace(",", ""));
             Assert.Equal("ERROR:آدرس جدید، را وارد کنید", b.Post("/Home/UpdateAddressUser", "address", ""));
             Assert.Equal("true", b.Post("/Home/UpdateAddressUser", "address", "شیراز، خیابان دوم"));
-            Assert.True(long.Parse(b.Post("/Home/SaveFactor")) > 0);
+            var code = long.Parse(b.Post("/Home/SaveFactor"));
             Assert.Empty(Cart(b));
+            Assert.Equal(payable, Convert.ToInt64(Db().GetSqlResult("select KhalesSanad from Full_Factor_RizFactor where FC_Code=@Code", new { Code = code })));
+            var lines = Db().GetTempDataSet<RizFactorRow>("select CodeKala, Toll from RizFactor where FC_Code=@Code", new { Code = code });
+            Assert.Equal(new[] { 0L, 23500, 8400 }, lines.OrderBy(l => l.CodeKala).Select(l => l.Toll));
         }
+
+        private class RizFactorRow { public long CodeKala { get; set; } public long Toll { get; set; } }
 
         [Fact] // a refused invoice
         public void RefusedInvoiceShowsTheServiceMessageAndKeepsTheCart()

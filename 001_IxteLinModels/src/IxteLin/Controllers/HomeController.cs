@@ -814,7 +814,7 @@ namespace IxteLin.Controllers
                                 discount = Math.Round((((price.Toll + price.Tax) * (sumUnit - price.Discount)) / errocode.ToDecimal()).ToDecimal(), 0);
                             }
                             item.Tax = Math.Round(((price.Tax * (sumUnit - price.Discount)) / errocode.ToDecimal()).ToDecimal(), 0);
-                            item.Toll = Math.Round((discount - price.Tax).ToDecimal());
+                            item.Toll = Math.Round((discount - item.Tax).ToDecimal());
                         }
                         else
                         {
