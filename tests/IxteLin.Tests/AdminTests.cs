@@ -94,6 +94,12 @@ namespace IxteLin.Tests
             changed.WebsiteShopType = "type " + _key;
             try
             {
+                changed.IsActiveWebsite = false;
+                Assert.Equal("true", SaveSetting(changed, DataPng));
+                Assert.Equal("/Home/PageUpdating", _admin.Get("/").Headers.Location.OriginalString);
+                _admin.Page("/Home/PageUpdating");
+                _admin.Page("/Admin/Setting");
+                changed.IsActiveWebsite = true;
                 Assert.Equal("true", SaveSetting(changed, DataPng));
                 var home = _admin.Page("/");
                 Assert.Contains(changed.WebsiteName, home);

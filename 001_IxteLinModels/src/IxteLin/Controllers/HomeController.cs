@@ -18,6 +18,14 @@ namespace IxteLin.Controllers
     {
         private static readonly int pageRecordCount = 20;
 
+        // While the admin has switched the site off, every storefront request shows the updating page.
+        protected override void OnActionExecuting(ActionExecutingContext filterContext)
+        {
+            if (StaticManager.WebsiteSetting[ConfigManager.NickName]?.IsActiveWebsite == false && filterContext.ActionDescriptor.ActionName != "PageUpdating")
+                filterContext.Result = RedirectToAction("PageUpdating");
+            base.OnActionExecuting(filterContext);
+        }
+
         public ActionResult EShop()
         {
             var list = AppTools.ExecuteWebApi<List<EShopModel>>(ValtelixApi.GetEShopList) ?.Where(x => x.FinishDate.GetSystemDate(true) >= DateTime.Now.AddMonths(-2)).OrderByDescending(x => x.NickName.IsNotEmpty()).ToList();
