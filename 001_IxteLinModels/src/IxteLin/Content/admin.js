@@ -158,8 +158,9 @@ function categoryPage() {
         $('#catName').text(sel.name);
         $('#catTools').show();
         $('#catAdd').toggle(sel.level < 3);
-        $('#catEdit, #catDelete, #catKala').toggle(sel.id != -1);
-        if (sel.id != -1) { kOut.load(1); kIn.load(1); }
+        $('#catEdit, #catDelete').toggle(sel.id != -1);
+        $('#catKala').toggle(sel.level == 3);
+        if (sel.level == 3) { kOut.load(1); kIn.load(1); }
     });
     $('#catAdd').on('click', function () { panel({ depth: sel.level + 1, parent: sel.id }); });
     $('#catEdit').on('click', function () { panel({ depth: sel.level, code: sel.id, name: sel.name }); });
