@@ -248,11 +248,8 @@ namespace IxteLin.Tests
             var code = long.Parse(b.Post("/Home/SaveFactor"));
             Assert.Empty(Cart(b));
             Assert.Equal(payable, Convert.ToInt64(Db().GetSqlResult("select KhalesSanad from Full_Factor_RizFactor where FC_Code=@Code", new { Code = code })));
-            var lines = Db().GetTempDataSet<RizFactorRow>("select CodeKala, Toll from RizFactor where FC_Code=@Code", new { Code = code });
-            Assert.Equal(new[] { 0L, 23500, 8400 }, lines.OrderBy(l => l.CodeKala).Select(l => l.Toll));
+            Assert.Equal(new[] { 0L, 23500, 8400 }, Db().GetTempDataSet<long>("select Toll from RizFactor where FC_Code=@Code order by CodeKala", new { Code = code }));
         }
-
-        private class RizFactorRow { public long CodeKala { get; set; } public long Toll { get; set; } }
 
         [Fact] // a refused invoice
         public void RefusedInvoiceShowsTheServiceMessageAndKeepsTheCart()
