@@ -72,12 +72,22 @@ namespace IxteLin.Tests
             if (showcase != null) Assert.Contains(showcase.ConvertArabicToPersian(), home);
             Assert.Contains("ورود / ثبت نام", home);
 
+            // The remembered sign-in is a random token, not the coded password, and signing out ends it.
             var mobile = NewMobile();
-            SignedUp(mobile);
-            var returning = new Browser();
-            returning.Cookies.Add(new Uri(SiteFixture.Address), new Cookie("User", mobile));
-            returning.Cookies.Add(new Uri(SiteFixture.Address), new Cookie("Pass", "pw1".CodeStringDotNet()));
-            Assert.Contains(mobile, returning.Page("/"));
+            var first = SignedUp(mobile);
+            Assert.Equal("true", first.Post("/Home/LoginUser", "mobile", mobile, "password", "pw1", "cookie", "true"));
+            var cookies = first.Cookies.GetCookies(new Uri(SiteFixture.Address));
+            Assert.NotEqual("pw1".CodeStringDotNet(), cookies["Pass"].Value);
+            Func<Browser> returning = () =>
+            {
+                var r = new Browser();
+                r.Cookies.Add(new Uri(SiteFixture.Address), new Cookie("User", cookies["User"].Value));
+                r.Cookies.Add(new Uri(SiteFixture.Address), new Cookie("Pass", cookies["Pass"].Value));
+                return r;
+            };
+            Assert.Contains(mobile, returning().Page("/"));
+            Assert.Equal("true", first.Post("/Home/ExitUser"));
+            Assert.DoesNotContain(mobile, returning().Page("/"));
         }
 
         [Fact] // job 2

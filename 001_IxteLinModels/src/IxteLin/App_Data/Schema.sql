@@ -81,6 +81,12 @@ CREATE TABLE Sh_FavoriteList (
   WebUserCode bigint NOT NULL
 );
 
+-- Remembered sign-ins: the SHA-256 (Text.CodeStringDotNet) of the random token in a visitor's Pass cookie, and whose it is.
+CREATE TABLE Sh_LoginToken (
+  Token nvarchar(64) NOT NULL PRIMARY KEY,
+  MobileNo nvarchar(20) NOT NULL
+);
+
 CREATE TABLE Sh_Faq (
   Code bigint IDENTITY(1,1) PRIMARY KEY,
   Question nvarchar(max) NULL,

@@ -83,9 +83,9 @@ namespace IxteLin.Controllers
 
             // Set Login Mode
 
-            if (CookieManager.User.IsNotEmpty() && CookieManager.Pass.IsNotEmpty())
+            if (CookieManager.User.IsNotEmpty() && CookieManager.Pass.IsNotEmpty() && DataAccess.GetSqlResult(DataModule.GetConnection(), "select MobileNo from Sh_LoginToken where Token=@Token", new { Token = CookieManager.Pass.CodeStringDotNet() }).ToStringEmpty() == CookieManager.User)
             {
-                var info = AppTools.ExecuteWebApi<WebUserModel>(ValtelixApi.GetWebUserInfo, new { MobileNo = CookieManager.User, LockSerial = ConfigManager.LockSerial, PassWord = CookieManager.Pass });
+                var info = AppTools.ExecuteWebApi<WebUserModel>(ValtelixApi.GetWebUserInfo, new { MobileNo = CookieManager.User, LockSerial = ConfigManager.LockSerial });
                 if (info.UserCode > 0)
                     SessionManager.LoginInfo = info;
             }
@@ -387,8 +387,13 @@ namespace IxteLin.Controllers
                 throw new Exception("شماره تلفن همراه یا کلمه عبور اشتباه است");
             if (cookie)
             {
+                var bytes = new byte[32];
+                using (var rng = new RNGCryptoServiceProvider())
+                    rng.GetBytes(bytes);
+                var token = BitConverter.ToString(bytes).Replace("-", "");
+                DataAccess.ExecuteCommand(DataModule.GetConnection(), "insert into Sh_LoginToken(Token,MobileNo) VALUES(@Token,@MobileNo)", new { Token = token.CodeStringDotNet(), MobileNo = mobile });
                 CookieManager.User = mobile;
-                CookieManager.Pass = password.CodeStringDotNet();
+                CookieManager.Pass = token;
             }
             SessionManager.LoginInfo = getUser;
             StaticManager
@@ -439,6 +444,7 @@ namespace IxteLin.Controllers
                 throw new Exception("شماره تلفن همراه وارد شده اشتباه است");
             checkUser.PassWord = password;
             AppTools.ExecuteWebApi<bool>(ValtelixApi.EditWebUser, checkUser);
+            DataAccess.ExecuteCommand(DataModule.GetConnection(), "delete from Sh_LoginToken where MobileNo=@MobileNo", new { MobileNo = SessionManager.TempMobile });
             SessionManager.Remove("TempMobile");
             SessionManager.Remove("TempPassword");
             return Json(true);
@@ -481,6 +487,7 @@ namespace IxteLin.Controllers
         [HttpPost]
         public JsonNetResult ExitUser()
         {
+            DataAccess.ExecuteCommand(DataModule.GetConnection(), "delete from Sh_LoginToken where Token=@Token", new { Token = CookieManager.Pass.CodeStringDotNet() });
             CookieManager.Remove("User");
             CookieManager.Remove("Pass");
             SessionManager.Remove("LoginInfo");
@@ -968,6 +975,7 @@ namespace IxteLin.Controllers
                 throw new Exception("شماره تلفن همراه وارد شده اشتباه است");
             checkUser.PassWord = passNew;
             AppTools.ExecuteWebApi<bool>(ValtelixApi.EditWebUser, checkUser);
+            DataAccess.ExecuteCommand(DataModule.GetConnection(), "delete from Sh_LoginToken where MobileNo=@MobileNo", new { MobileNo = SessionManager.LoginInfo.MobileNo });
             SessionManager.LoginInfo.PassWord = passNew;
             return Json(true);
         }
