@@ -194,6 +194,13 @@ namespace IxteLin.Tests
         {
             var mobile = NewMobile();
             var b = SignedUp(mobile);
+            // Five wrong codes drop the code: the right one no longer passes, nor does a new password.
+            Assert.Equal("true", b.Post("/Home/ForgetPass", "mobile", mobile));
+            var code = SmsCode(mobile);
+            for (var i = 0; i < 5; i++)
+                Assert.Equal("ERROR:کد وارد شده صحیح نمیباشد", b.Post("/Home/ValidSmsPassword", "code", code == "11111" ? "22222" : "11111"));
+            Assert.Equal("ERROR:کد وارد شده صحیح نمیباشد", b.Post("/Home/ValidSmsPassword", "code", code));
+            Assert.Equal("ERROR:شماره تلفن همراه وارد نشده است", b.Post("/Home/ChangePassword", "password", "pw2"));
             Assert.Equal("true", b.Post("/Home/ForgetPass", "mobile", mobile));
             Assert.Equal("ERROR:کد ارسال شده را وارد نمایید", b.Post("/Home/ChangePassword", "password", "pw2"));
             Assert.Equal("true", b.Post("/Home/ValidSmsPassword", "code", SmsCode(mobile)));

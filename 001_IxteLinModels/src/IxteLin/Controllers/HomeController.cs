@@ -17,6 +17,7 @@ namespace IxteLin.Controllers
     public class HomeController : BaseController
     {
         private static readonly int pageRecordCount = 20;
+        private static readonly int maxSmsTries = 5; // wrong SMS codes before the code is dropped
 
         // While the admin has switched the site off, every storefront request shows the updating page.
         protected override void OnActionExecuting(ActionExecutingContext filterContext)
@@ -358,6 +359,7 @@ namespace IxteLin.Controllers
             int maxSmsCode = 99999;
             var code = NextSecureCode(minSmsCode, maxSmsCode);
             SessionManager.TempAuthCode = code.ToString();
+            SessionManager.TempAuthTries = 0;
             var webSiteName = DataAccess.GetSqlResult(DataModule.GetConnection(), "select WebsiteName from sh_Setting").ToStringEmpty();
             webSiteName = webSiteName.IsEmpty() ? ConfigManager.NickName : webSiteName;
             if (ConfigManager.IsCloud.Not())
@@ -418,6 +420,7 @@ namespace IxteLin.Controllers
             int maxSmsCode = 99999;
             var code = NextSecureCode(minSmsCode, maxSmsCode);
             SessionManager.TempAuthCode = code.ToString();
+            SessionManager.TempAuthTries = 0;
             var webSiteName = DataAccess.GetSqlResult(DataModule.GetConnection(), "select WebsiteName from sh_Setting").ToStringEmpty();
             webSiteName = webSiteName.IsEmpty() ? ConfigManager.NickName : webSiteName;
             if (ConfigManager.IsCloud)
@@ -456,7 +459,14 @@ namespace IxteLin.Controllers
             if (code.IsEmpty())
                 throw new Exception("کد ارسال شده را وارد نمایید");
             if (SessionManager.TempAuthCode != code)
+            {
+                if (++SessionManager.TempAuthTries >= maxSmsTries)
+                {
+                    SessionManager.Remove("TempAuthCode");
+                    SessionManager.Remove("TempMobile");
+                }
                 throw new Exception("کد وارد شده صحیح نمیباشد");
+            }
             if (SessionManager.TempMobile.IsEmpty() || SessionManager.TempPassword.IsEmpty())
                 throw new Exception("اطلاعات ارسالی نامعتبر می باشد");
             AppTools.ExecuteWebApi<string>(ValtelixApi.AddWebUser, new
@@ -479,7 +489,14 @@ namespace IxteLin.Controllers
             if (code.IsEmpty())
                 throw new Exception("کد ارسال شده را وارد نمایید");
             if (SessionManager.TempAuthCode != code)
+            {
+                if (++SessionManager.TempAuthTries >= maxSmsTries)
+                {
+                    SessionManager.Remove("TempAuthCode");
+                    SessionManager.Remove("TempMobile");
+                }
                 throw new Exception("کد وارد شده صحیح نمیباشد");
+            }
             SessionManager.Remove("TempAuthCode");
             return Json(true);
         }

@@ -13,6 +13,8 @@ namespace IxteLin.Utils
 
         public static string TempAuthCode { get => (string)Get(nameof(TempAuthCode)); set => Set(nameof(TempAuthCode), value); }
 
+        public static int TempAuthTries { get => Get(nameof(TempAuthTries)) as int? ?? 0; set => Set(nameof(TempAuthTries), value); }
+
         public static string TempMobile { get => (string)Get(nameof(TempMobile)); set => Set(nameof(TempMobile), value); }
 
         public static string TempPassword { get => (string)Get(nameof(TempPassword)); set => Set(nameof(TempPassword), value); }
