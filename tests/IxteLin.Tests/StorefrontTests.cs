@@ -145,7 +145,6 @@ namespace IxteLin.Tests
             var cart = Cart(guest);
             Assert.Equal(2, (int)cart.Single()["Count"]);
             Assert.Contains((string)p["Name"], guest.Page("/Home/ShowShoppingCart"));
-            Assert.Equal("[]", new Browser().Post("/Home/GetShoppingCart"));
             Assert.Equal("true", guest.Post("/Home/DeleteShoppingCart", "id", (string)p["Code"], "codePartProperty", (string)p["CodePartProperty"]));
             Assert.Empty(Cart(guest));
 
@@ -154,6 +153,11 @@ namespace IxteLin.Tests
             var plain = InStock(true);
             Add(user, plain);
             Add(user, plain);
+            Assert.Equal(2, (int)Cart(user).Single()["Count"]);
+            // A new guest, and a user who signs in with no guest cart, see none of the signed-in user's lines.
+            Assert.Equal("[]", new Browser().Post("/Home/GetShoppingCart"));
+            string other;
+            Assert.Empty(Cart(SignedIn(out other)));
             Assert.Equal(2, (int)Cart(user).Single()["Count"]);
         }
 
