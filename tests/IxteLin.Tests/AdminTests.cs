@@ -257,14 +257,16 @@ namespace IxteLin.Tests
         }
 
         [Fact]
-        public void GridFilterContainsAndANumberGreater()
+        public void GridFilterContainsLessAndANumberGreater()
         {
             Assert.Equal("true", Post("SaveFaqDefine", "question", "الف " + _key, "answer", "-"));
-            Assert.Equal("true", Post("SaveFaqDefine", "question", "ب " + _key, "answer", "-"));
+            Assert.Equal("true", Post("SaveFaqDefine", "question", "ب " + _key + " پرسشی بلندتر از سی و سه حرف", "answer", "-"));
             try
             {
                 Assert.Equal(2, Grid("LoadGridFaqList", "Code", "Question^" + _key + "^contains").Count);
                 Assert.Single(Grid("LoadGridFaqList", "Code", "Question^" + _key + "^contains~Question^الف|پ^starts-with"));
+                // Less: shorter than the 34-letter word, or before it; the long question is neither.
+                Assert.Single(Grid("LoadGridFaqList", "Code", "Question^" + _key + "^contains~Question^" + new string('a', 34) + "^less"));
             }
             finally
             {

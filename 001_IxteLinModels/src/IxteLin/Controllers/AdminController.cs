@@ -671,7 +671,7 @@ namespace IxteLin.Controllers
             foreach (var value in values)
             {
                 result += result.Length > 0 ? " OR " : "";
-                var words = value.Split(' ').Where(x => x != " ");
+                var words = value.Split(' ').Where(x => x != "");
                 var condition = "";
                 foreach (var word in words)
                 {
@@ -701,10 +701,10 @@ namespace IxteLin.Controllers
                             condition += separator + field + " like N'%" + word + "'";
                             break;
                         case "less":
-                            condition += separator + "(len('" + field + "') < len('" + word + "') OR " + field + " < " + operand + ")";
+                            condition += separator + "(len(" + field + ") < len('" + word + "') OR " + field + " < " + operand + ")";
                             break;
                         case "less-equal":
-                            condition += separator + "(len('" + field + "') < len('" + word + "') OR " + field + " <= " + operand + ")";
+                            condition += separator + "(len(" + field + ") < len('" + word + "') OR " + field + " <= " + operand + ")";
                             break;
                         case "greater":
                             condition += separator + "(len(" + field + ") > len('" + word + "') OR " + field + " > " + operand + ")";
