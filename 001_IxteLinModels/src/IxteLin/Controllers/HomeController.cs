@@ -1002,7 +1002,7 @@ namespace IxteLin.Controllers
         {
             if (isLike)
             {
-                DataAccess.ExecuteCommand(DataModule.GetConnection(), "if not exists(select * from Sh_FavoriteList where CodeKala=@CodeKala and CodePart=@CodePart and WebUserCode=@WebUserCode) insert into Sh_FavoriteList(CodeKala,CodePart,WebUserCode) VALUES(@CodeKala,@CodePart,@WebUserCode)", new { CodeKala = codeKala, CodePart = codePart, WebUserCode = SessionManager.LoginInfo.UserCode });
+                DataAccess.ExecuteCommand(DataModule.GetConnection(), "if not exists(select * from Sh_FavoriteList where CodeKala=@CodeKala and isnull(CodePart,-1)=isnull(@CodePart,-1) and WebUserCode=@WebUserCode) insert into Sh_FavoriteList(CodeKala,CodePart,WebUserCode) VALUES(@CodeKala,@CodePart,@WebUserCode)", new { CodeKala = codeKala, CodePart = codePart, WebUserCode = SessionManager.LoginInfo.UserCode });
             }
             else
             {
