@@ -20,9 +20,9 @@ namespace Utils
         {
             if (param == null) return null;
             var parm = new Dictionary<string, object>();
-            if (param is Dictionary<string, object>)
+            if (param is IDictionary<string, object>)
             {
-                var tmp = param as Dictionary<string, object>;
+                var tmp = param as IDictionary<string, object>;
                 foreach (var item in tmp)
                     if (item.Value is string)
                         parm.Add(item.Key, item.Value.ToString().ConvertPersianToArabic());

@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlClient;
+using System.Dynamic;
 using System.Linq;
 using IxteLin.Models.Admin;
 using IxteLin.Models.Home;
@@ -23,6 +24,9 @@ namespace IxteLin.Tests
             var faq = Connection().GetTempDataSet<FaqModel>("select * from Sh_Faq where Question=@Question", new { Question = question }).Single();
             Assert.Equal("یک پاسخ", faq.Answer);
             Assert.True(faq.Code > 0);
+            dynamic values = new ExpandoObject();
+            values.Question = question;
+            Assert.Equal(faq.Code, Connection().GetSqlResult("select Code from Sh_Faq where Question=@Question", (object)values).ToLong());
 
             using (var connection = Connection())
             using (var command = new SqlCommand("select Question from Sh_Faq where Code=" + faq.Code, connection))
