@@ -5,12 +5,12 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 root=$PWD
-web=$root/001_IxteLinModels/src/IxteLin
+web=$root/IxteLin/src/IxteLin
 run=${RUN_DIR:-$root/.run}
 for port in 8080 9001 1433 5080; do
   if (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; then echo "port $port is in use: is the site already running?"; exit 1; fi
 done
-dotnet build 001_IxteLinModels/IxteLin.csproj -v q -nologo
+dotnet build IxteLin/IxteLin.csproj -v q -nologo
 dotnet build stubs/StandIn/StandIn.csproj -c Release -v q -nologo
 mkdir -p "$run/logs" "$run/temp"
 ln -sfn "$web" "$run/html"

@@ -13,7 +13,7 @@ var dbPath = Path.Combine(dir.FullName, "data", "shop.db");
 void Delete() { foreach (var f in new[] { "", "-wal", "-shm" }) File.Delete(dbPath + f); }
 if (args.Contains("--reset")) Delete();
 bool build = !File.Exists(dbPath);
-var scripts = new[] { "stubs/Database/accounting.sql", "001_IxteLinModels/src/IxteLin/App_Data/Schema.sql", "stubs/Database/services.sql", "stubs/Database/sample-data.sql" };
+var scripts = new[] { "stubs/Database/accounting.sql", "IxteLin/src/IxteLin/App_Data/Schema.sql", "stubs/Database/services.sql", "stubs/Database/sample-data.sql" };
 using (var db = TdsServer.Open(dbPath))
     foreach (var rel in scripts.Where(f => File.Exists(Path.Combine(root, f))))
     {
