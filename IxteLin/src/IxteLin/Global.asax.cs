@@ -21,7 +21,7 @@ namespace IxteLin
 
             var nickName = ConfigManager.NickName;
             StaticManager.WebsiteSetting[nickName] = DataAccess.GetTempDataSet<SettingModel>(DataModule.GetConnection(), "select * from sh_Setting").FirstOrDefault();
-            AdminController.RelaodMenuProductList();
+            AdminController.ReloadMenuProductList();
             StaticManager.ShoppingCartList[nickName] = new List<ShoppingCartModel>();
             foreach (var city in DataAccess.GetTempDataSet<CitiesModel>(DataModule.GetConnection(), "select ShahrCode,Shahr,OstanCode,Ostan from Cities order by Ostan,Shahr"))
             {

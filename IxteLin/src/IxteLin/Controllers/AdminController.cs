@@ -12,7 +12,6 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Mvc;
 using Utils;
-using static IxteLin.Models.ApiResultModel;
 using ApiManager = IxteLin.Utils.ApiManager;
 
 namespace IxteLin.Controllers
@@ -43,7 +42,7 @@ namespace IxteLin.Controllers
                 modelSetting.IsActiveWebsite = webApiResult.IsActive;
                 return View(modelSetting);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 StaticManager.ClearSessionId();
                 return RedirectToAction("Login");
@@ -175,7 +174,7 @@ namespace IxteLin.Controllers
                 (Text.IsNotEmpty(picture) ? "@Picture" : "null") + ")"
                 , new { Name = name, ParentCode = parentCode, Picture = picture != null ? Text.FromBase64String(picture) : null });
 
-            RelaodMenuProductList();
+            ReloadMenuProductList();
             return Json(true);
         }
 
@@ -189,7 +188,7 @@ namespace IxteLin.Controllers
                 "update Sh_PartGroup set Name=@Name, Picture=" + (Text.IsNotEmpty(picture) ? "@Picture" : "null") + " where Code=@Code"
                 , new { Name = name, Code = code, Picture = picture != null ? Text.FromBase64String(picture) : null });
 
-            RelaodMenuProductList();
+            ReloadMenuProductList();
             return Json(true);
         }
 
@@ -199,7 +198,7 @@ namespace IxteLin.Controllers
             DataAccess.ExecuteCommand(DataModule.GetConnection(),
                 "delete from Sh_PartGroup where Code=@Code", new { Code = code });
 
-            RelaodMenuProductList();
+            ReloadMenuProductList();
             return Json(true);
         }
 
@@ -248,7 +247,7 @@ namespace IxteLin.Controllers
                 "insert into Sh_PartGroupLinkKala(CodePart,CodePartGroup) select code, @CodePartGroup from kala Where Code not in (select CodePart from Sh_PartGroupLinkKala)" +
                     (codeKala == -1 ? "" : " and Code=@CodePart")
             , new { CodePart = codeKala, CodePartGroup = codeCategory });
-            RelaodMenuProductList();
+            ReloadMenuProductList();
             return Json(true);
         }
 
@@ -259,7 +258,7 @@ namespace IxteLin.Controllers
                 "Delete from Sh_PartGroupLinkKala where CodePartGroup=@CodePartGroup " +
                     (codeKala == -1 ? "" : " and CodePart=@CodePart"),
                 new { CodePart = codeKala, CodePartGroup = codeCategory });
-            RelaodMenuProductList();
+            ReloadMenuProductList();
             return Json(true);
         }
 
@@ -494,7 +493,7 @@ namespace IxteLin.Controllers
             return Json(true);
         }
 
-        public BaseController.JsonNetResult LoadGridListContactUs(string filter, string sort, int pageNo)
+        public JsonNetResult LoadGridListContactUs(string filter, string sort, int pageNo)
         {
             filter = GetCriteriaFromGrid(filter);
 
@@ -511,13 +510,13 @@ namespace IxteLin.Controllers
         [HttpPost]
         public JsonNetResult SetDataShowContactUs(long code)
         {
-            var modelConatctUs =
+            var modelContactUs =
                 DataAccess.GetTempDataSet<ContactUsModel>(DataModule.GetConnection(), "select * from Sh_ContactUs where Code=@Code", new { Code = code }).FirstOrDefault();
 
-            return Json(modelConatctUs);
+            return Json(modelContactUs);
         }
 
-        public BaseController.JsonNetResult LoadGridFaqList(string filter, string sort, int pageNo)
+        public JsonNetResult LoadGridFaqList(string filter, string sort, int pageNo)
         {
             filter = GetCriteriaFromGrid(filter);
             var data =
@@ -528,10 +527,10 @@ namespace IxteLin.Controllers
         [HttpPost]
         public JsonNetResult SetDataFaqDefine(long code)
         {
-            var modelSetting = DataAccess.GetTempDataSet<FaqModel>(DataModule.GetConnection(),
+            var modelFaq = DataAccess.GetTempDataSet<FaqModel>(DataModule.GetConnection(),
                 "select * from Sh_Faq where Code=@Code", new { Code = code }).First();
 
-            return Json(modelSetting);
+            return Json(modelFaq);
         }
 
         [HttpPost]
@@ -587,8 +586,7 @@ namespace IxteLin.Controllers
             var tree = DataAccess.GetTempDataSet(DataModule.GetConnection(),
                 $"select ParentName=pg.Name,Sh_PartGroup.* from Sh_PartGroup left join Sh_PartGroup as pg " +
                 $"on Sh_PartGroup.ParentCode=Sh_PartGroup.code");
-            var treeLLazy = GetTreeNodes(tree, "گروه‌بندی محصولات", 0);
-            return Json(treeLLazy);
+            return Json(GetTreeNodes(tree, "گروه‌بندی محصولات", 0));
         }
 
 
@@ -618,8 +616,7 @@ namespace IxteLin.Controllers
                 treeNodesInfoArray.Add(jsNode);
             }
 
-            var tree = GetTreeChildrenData("-2", treeNodesInfoArray, 1);
-            return tree;
+            return GetTreeChildrenData("-2", treeNodesInfoArray, 1);
         }
 
         private static List<JsTreeNodeNoLazy> GetTreeChildrenData(string id, List<JsTreeNodeNoLazy> treeNodesInfoArray, int depth)
@@ -641,7 +638,7 @@ namespace IxteLin.Controllers
             return itemList;
         }
 
-        public static void RelaodMenuProductList()
+        public static void ReloadMenuProductList()
         {
             var dataSetTreeMenu = DataAccess.GetTempDataSet<PartGroupModel>(DataModule.GetConnection(),
             "select * from Sh_PartGroup");

@@ -19,8 +19,8 @@ namespace IxteLin.Controllers
         }
         public bool IsDesktopMode()
         {
-            string _ua = (Request.Headers["User-Agent"] ?? string.Empty).ToString();
-            if (_ua.Contains("iPhone") || _ua.Contains("Windows Phone") || _ua.Contains("Android"))
+            string userAgent = Request.Headers["User-Agent"] ?? string.Empty;
+            if (userAgent.Contains("iPhone") || userAgent.Contains("Windows Phone") || userAgent.Contains("Android"))
                 return false;
             return true;
         }

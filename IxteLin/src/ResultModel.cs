@@ -1,15 +1,11 @@
 /*
  * Answers of the remote web services: ResultModel (success, error texts, returned value) and
- * BaseCommandResponse<T>. ApiResultModel holds no members of its own.
+ * BaseCommandResponse<T>.
  */
 using System.Collections.Generic;
 
 namespace IxteLin.Models
 {
-    public class ApiResultModel
-    {
-    }
-
     public class ResultModel
     {
         public bool Result { get; set; }
