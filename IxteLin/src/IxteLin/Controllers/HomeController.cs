@@ -35,8 +35,6 @@ namespace IxteLin.Controllers
 
         public ActionResult Index()
         {
-            #region void
-
             var currentYear = GetCurrentYear();
             var bannerList = DataAccess.GetTempDataSet<BannerModel>(DataModule.GetConnection(), "select * from Sh_Banner");
             var vitrinDetailList = DataAccess.GetTempDataSet<VitrinDetailModel>(DataModule.GetConnection(),
@@ -79,8 +77,6 @@ namespace IxteLin.Controllers
                 VitrinList = vitrinList,
                 VitrinDetailList = vitrinDetailList
             };
-
-            #endregion
 
             // Set Login Mode
 
@@ -720,8 +716,7 @@ namespace IxteLin.Controllers
         {
             try
             {
-                #region void
-                int errocode = 100;
+                int hundredPercent = 100;
                 var sessionId = StaticManager.GetSessionId();
                 var setting = AppTools.ExecuteWebApi<EShopConfigSetting>(ValtelixWeb.GetEShopSetting, null, sessionId);
 
@@ -806,51 +801,51 @@ namespace IxteLin.Controllers
                     {
                         ProductId = product.ShenasehKala,
                         UnitCode = product.CodeUnit,
-                        Amount = product.Count.ToDecimal(),
+                        Amount = product.Count,
 
                     };
 
                     if (productPrices.Any(p => p.Code == product.Id))
                     {
-                        decimal discount = default(decimal);
+                        decimal taxAndToll = 0;
                         var price = productPrices.First(p => p.Code == product.Id);
                         decimal sumUnit = Math.Round(price.SalePrice * product.Count, 0);
 
                         if (product.TaxType > 1)
                         {
-                            decimal toll, sumUnitTax;
+                            decimal netUnitPrice, sumUnitTax;
                             if (price.TaxInPrice && product.Count > 0)
                             {
-                                sumUnitTax = price.SalePrice * 100;
+                                sumUnitTax = price.SalePrice * hundredPercent;
 
-                                toll = Math.Round((sumUnitTax / (errocode + price.Tax + price.Toll)).ToDecimal(), 0);
+                                netUnitPrice = Math.Round((sumUnitTax / (hundredPercent + price.Tax + price.Toll)).ToDecimal(), 0);
                                 if (price.Discount == 0)
                                 {
-                                    var count1 = Math.Round(product.Count * price.SalePrice, 0);
+                                    var grossSum = Math.Round(product.Count * price.SalePrice, 0);
 
-                                    sumUnitTax = count1 * 100;
-                                    sumUnit = Math.Round((sumUnitTax / (errocode + price.Tax + price.Toll)).ToDecimal(), 0);
-                                    discount = count1 - sumUnit;
+                                    sumUnitTax = grossSum * hundredPercent;
+                                    sumUnit = Math.Round((sumUnitTax / (hundredPercent + price.Tax + price.Toll)).ToDecimal(), 0);
+                                    taxAndToll = grossSum - sumUnit;
                                 }
                                 else
                                 {
-                                    sumUnit = Math.Round(product.Count * toll, 0);
+                                    sumUnit = Math.Round(product.Count * netUnitPrice, 0);
                                     if (price.Discount > sumUnit)
                                         price.Discount = sumUnit;
 
-                                    discount = Math.Round((((price.Toll + price.Tax) * (sumUnit - price.Discount)) / errocode.ToDecimal()).ToDecimal(), 0);
+                                    taxAndToll = Math.Round((((price.Toll + price.Tax) * (sumUnit - price.Discount)) / hundredPercent).ToDecimal(), 0);
                                 }
                             }
                             else
                             {
-                                discount = Math.Round((((price.Toll + price.Tax) * (sumUnit - price.Discount)) / errocode.ToDecimal()).ToDecimal(), 0);
+                                taxAndToll = Math.Round((((price.Toll + price.Tax) * (sumUnit - price.Discount)) / hundredPercent).ToDecimal(), 0);
                             }
-                            item.Tax = Math.Round(((price.Tax * (sumUnit - price.Discount)) / errocode.ToDecimal()).ToDecimal(), 0);
-                            item.Toll = Math.Round((discount - item.Tax).ToDecimal());
+                            item.Tax = Math.Round(((price.Tax * (sumUnit - price.Discount)) / hundredPercent).ToDecimal(), 0);
+                            item.Toll = Math.Round((taxAndToll - item.Tax).ToDecimal());
                         }
                         else
                         {
-                            item.Discount = (product.Count * (product.DisplayOldPrice - product.DisplayNewPrice)).ToDecimal();
+                            item.Discount = product.Count * (product.DisplayOldPrice - product.DisplayNewPrice);
                         }
 
                         item.SumPrice = sumUnit;
@@ -873,8 +868,6 @@ namespace IxteLin.Controllers
                     return Json(docCode.Code);
                 }
                 throw new Exception("خطایی رخ داد");
-
-                #endregion
             }
             catch (Exception ex)
             {
@@ -1208,7 +1201,7 @@ namespace IxteLin.Controllers
 
         public string GetSqlCommandProductList(long currentYear)
         {
-            var command = $@"
+            return $@"
                        SELECT PageRecordCount = {pageRecordCount}
                              ,G3Code = G3.Code
                              ,G2Code = G2.Code
@@ -1220,7 +1213,6 @@ namespace IxteLin.Controllers
                         INNER JOIN sh_PartGroupLinkKala Pk ON Pk.CodePartGroup = G3.Code
                         INNER JOIN Fn_Sh_KalaPart({currentYear}) kala ON Pk.CodePart = Kala.Code
                        ";
-            return command;
         }
 
         public static Tuple<decimal, decimal> GetTax(long currentYear)
@@ -1237,9 +1229,7 @@ namespace IxteLin.Controllers
                 FROM HS_SalMali
                 WHERE {DateExtensions.GetSystemDateToSql(DateTime.Now, false)} BETWEEN Start_DateM ANd End_DateM
                 ";
-            var query = DataAccess.GetSqlResult(DataModule.GetConnection(), command);
-            var result = query.ToLong();
-            return result;
+            return DataAccess.GetSqlResult(DataModule.GetConnection(), command).ToLong();
         }
     }
 }
