@@ -19,27 +19,27 @@ namespace Utils
         private static object GetObjectValueToArabic(object param)
         {
             if (param == null) return null;
-            var parm = new Dictionary<string, object>();
+            var converted = new Dictionary<string, object>();
             if (param is IDictionary<string, object>)
             {
                 var tmp = param as IDictionary<string, object>;
                 foreach (var item in tmp)
                     if (item.Value is string)
-                        parm.Add(item.Key, item.Value.ToString().ConvertPersianToArabic());
+                        converted.Add(item.Key, item.Value.ToString().ConvertPersianToArabic());
                     else
-                        parm.Add(item.Key, item.Value);
+                        converted.Add(item.Key, item.Value);
             }
             else
             {
                 var props = param.GetType().GetProperties();
                 foreach (var item in props)
                     if (item.PropertyType == typeof(string) && item.GetValue(param) != null)
-                        parm.Add(item.Name, item.GetValue(param).ToString().ConvertPersianToArabic());
+                        converted.Add(item.Name, item.GetValue(param).ToString().ConvertPersianToArabic());
                     else
-                        parm.Add(item.Name, item.GetValue(param));
+                        converted.Add(item.Name, item.GetValue(param));
             }
 
-            return parm;
+            return converted;
         }
 
         public static void ExecuteCommand(this SqlConnection connection, string sqlCommand, object param = null)
@@ -156,21 +156,21 @@ namespace Utils
 
             param = GetObjectValueToArabic(param);
             sqlCommand = sqlCommand.ConvertPersianToArabic();
-            T list;
+            T record;
             if (connection.State == System.Data.ConnectionState.Open)
             {
-                list = connection.QueryFirstOrDefault<T>(sqlCommand, param, null, COMMAND_TIME_OUT);
+                record = connection.QueryFirstOrDefault<T>(sqlCommand, param, null, COMMAND_TIME_OUT);
             }
             else
             {
                 using (connection)
                 {
-                    list = connection.QueryFirstOrDefault<T>(sqlCommand, param, null, COMMAND_TIME_OUT);
+                    record = connection.QueryFirstOrDefault<T>(sqlCommand, param, null, COMMAND_TIME_OUT);
                 }
             }
 
-            list = list.ConvertArabicToPersian();
-            return list;
+            record = record.ConvertArabicToPersian();
+            return record;
         }
 
         public static List<T> GetTempDataSet<T>(this SqlConnection connection, string sqlCommand, object param = null)
@@ -315,10 +315,10 @@ namespace Utils
         {
             param = GetObjectValueToArabic(param);
             sqlCommand = sqlCommand.ConvertPersianToArabic();
-            T list;
+            T record;
             if (connection.State == System.Data.ConnectionState.Open)
             {
-                list = connection.QueryFirstOrDefault<T>(sqlCommand, param, null, COMMAND_TIME_OUT);
+                record = connection.QueryFirstOrDefault<T>(sqlCommand, param, null, COMMAND_TIME_OUT);
             }
             else
             {
@@ -328,14 +328,14 @@ namespace Utils
 
                     using (var tran = connection.BeginTransaction())
                     {
-                        list = connection.QueryFirstOrDefault<T>(sqlCommand, param, tran, COMMAND_TIME_OUT);
+                        record = connection.QueryFirstOrDefault<T>(sqlCommand, param, tran, COMMAND_TIME_OUT);
                         tran.Commit();
                     }
                 }
             }
 
-            list = list.ConvertArabicToPersian();
-            return list;
+            record = record.ConvertArabicToPersian();
+            return record;
         }
 
         #endregion

@@ -6,7 +6,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices.ComTypes;
 
 namespace IxteLin.Models.Home
 {
