@@ -12,7 +12,7 @@ using Xunit;
 
 namespace IxteLin.Tests
 {
-    // The admin panel's jobs (16-25) through AdminController over HTTP, on the fixture's site. Each test makes
+    // The admin panel's pages and handlers through AdminController over HTTP, on the fixture's site. Each test makes
     // its own rows (named with a fresh key) and puts back what it changes that others read.
     [Collection("site")]
     public class AdminTests

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace IxteLin.Tests
 {
-    // The storefront jobs (issue 7) over HTTP through HomeController on the running site; each test makes its own visitors and users.
+    // The storefront pages and handlers over HTTP through HomeController on the running site; each test makes its own visitors and users.
     [Collection("site")]
     public class StorefrontTests
     {
@@ -64,7 +64,7 @@ namespace IxteLin.Tests
 
         private static SqlConnection Db() => new SqlConnection(SiteFixture.ConnectionString);
 
-        [Fact] // job 1
+        [Fact]
         public void HomeShowsShowcasesAndSignsInFromCookie()
         {
             var showcase = (string)Db().GetSqlResult("select top 1 Name from Sh_Vitrin where IsActive=1 order by OrderView");
@@ -90,7 +90,7 @@ namespace IxteLin.Tests
             Assert.DoesNotContain(mobile, returning().Page("/"));
         }
 
-        [Fact] // job 2
+        [Fact]
         public void ShopDirectoryListsOnlyLiveShops()
         {
             var page = new Browser().Page("/Home/EShop");
@@ -98,7 +98,7 @@ namespace IxteLin.Tests
             Assert.DoesNotContain("گل‌فروشی یاس", page);
         }
 
-        [Fact] // job 3 and the property filter of PagingProductList
+        [Fact] // with the property filter of PagingProductList
         public void CategoryPageAndFilteredProductPages()
         {
             Assert.Contains("تیشرت و پولوشرت", new Browser().Page("/Home/ProductList?id=7"));
@@ -114,7 +114,7 @@ namespace IxteLin.Tests
             Assert.All(Products(2, "", true), p => Assert.True((long)p["Mojodi"] > 0));
         }
 
-        [Fact] // job 4
+        [Fact]
         public void ProductPageQuickReviewPicturesAndPriceOfAChoice()
         {
             var b = new Browser();
@@ -128,14 +128,14 @@ namespace IxteLin.Tests
             Assert.Equal("\"|||\"", b.Post("/Home/SetPriceProduct", "propertyKala", "01:آبی|02:M", "codeKala", "1"));
         }
 
-        [Fact] // job 5
+        [Fact]
         public void SearchFindsProductsWithTheirCategory()
         {
             var found = JArray.Parse(new Browser().Post("/Home/SearchProduct", "search", "ماوس"));
             Assert.Contains(found, x => (long)x["Code"] == 7 && (string)x["NameGroup"] == "ماوس و کیبورد");
         }
 
-        [Fact] // job 6
+        [Fact]
         public void CartAddsMergesShowsAndDeletes()
         {
             var p = InStock();
@@ -161,7 +161,7 @@ namespace IxteLin.Tests
             Assert.Equal(2, (int)Cart(user).Single()["Count"]);
         }
 
-        [Fact] // job 7, a validation message and a wrong SMS code
+        [Fact] // with a validation message and a wrong SMS code
         public void SignUpWithSmsCode()
         {
             var b = new Browser();
@@ -175,7 +175,7 @@ namespace IxteLin.Tests
             Assert.StartsWith("ERROR:این شماره تلفن همراه، قبلا", new Browser().Post("/Home/CreateUser", "mobile", mobile, "password", "pw1"));
         }
 
-        [Fact] // job 8 and the guest cart passing on sign-in
+        [Fact] // with the guest cart passing on sign-in
         public void SignInRememberedGuestCartPassesSignOut()
         {
             var mobile = NewMobile();
@@ -193,7 +193,7 @@ namespace IxteLin.Tests
             Assert.DoesNotContain(mobile, b.Page("/"));
         }
 
-        [Fact] // job 9
+        [Fact]
         public void ForgottenPasswordBySmsCode()
         {
             var mobile = NewMobile();
@@ -212,7 +212,7 @@ namespace IxteLin.Tests
             Assert.Equal("true", new Browser().Post("/Home/LoginUser", "mobile", mobile, "password", "pw2", "cookie", "false"));
         }
 
-        [Fact] // job 10
+        [Fact]
         public void ChangePasswordInProfile()
         {
             string mobile;
@@ -223,7 +223,7 @@ namespace IxteLin.Tests
             Assert.Equal("true", new Browser().Post("/Home/LoginUser", "mobile", mobile, "password", "pw3", "cookie", "false"));
         }
 
-        [Fact] // job 11
+        [Fact]
         public void PersonalDetailsWithProvinceAndCity()
         {
             string mobile;
@@ -252,7 +252,7 @@ namespace IxteLin.Tests
             Assert.Equal(2, (int)Cart(b).Single()["Count"]);
         }
 
-        [Fact] // job 12: taxed lines without a shop discount (headphones, mouse) and an untaxed one (mantou)
+        [Fact] // taxed lines without a shop discount (headphones, mouse) and an untaxed one (mantou)
         public void OrderSavesInvoiceAndEmptiesCart()
         {
             string mobile;
@@ -285,7 +285,7 @@ namespace IxteLin.Tests
             Assert.Single(Cart(b));
         }
 
-        [Fact] // job 13
+        [Fact]
         public void ProfileAndFavourites()
         {
             string mobile;
@@ -300,7 +300,7 @@ namespace IxteLin.Tests
             Assert.DoesNotContain("تیشرت نخی مردانه", b.Page("/Home/GetFavorites"));
         }
 
-        [Fact] // job 14
+        [Fact]
         public void ContactFormSavesMessage()
         {
             var b = new Browser();
@@ -308,7 +308,7 @@ namespace IxteLin.Tests
             Assert.Equal("true", b.Post("/Home/SaveContactUs", "name", "آزمون", "tell", "02100000000", "email", "t@example.com", "subject", "موضوع", "description", "متن"));
         }
 
-        [Fact] // job 15
+        [Fact]
         public void InformationPagesShowTheirTexts()
         {
             var b = new Browser();
